@@ -30,11 +30,12 @@ namespace ProfileMaker.Tests
             Registry.LocalMachine.DeleteSubKeyTree(TEST_KEY, false);
         }
 
-        private static RegistryKey Key(RegistryKey hive, string path, params object[] nameValues)
+        private static void Key(RegistryKey hive, string path, params object[] nameValues)
         {
-            RegistryKey key = hive.CreateSubKey(TEST_KEY + "\\" + path);
-            for (int i = 0; i < nameValues.Length; i += 2) { key.SetValue((string)nameValues[i], nameValues[i + 1]); }
-            return key;
+            using (RegistryKey key = hive.CreateSubKey(TEST_KEY + "\\" + path))
+            {
+                for (int i = 0; i < nameValues.Length; i += 2) { key.SetValue((string)nameValues[i], nameValues[i + 1]); }
+            }
         }
 
         // Writes a one-entry prog.env, runs Main and returns the four printed values.
