@@ -87,6 +87,8 @@ namespace ProfileMaker
                 Console.WriteLine("제거 명렁어: {0}", uninstallString);
 
                 MakeProfile(pro);
+                if (regKey != null) { regKey.Close(); }
+                if (uninstallRegKey != null) { uninstallRegKey.Close(); }
 
                 Console.WriteLine("");
             }
@@ -147,7 +149,8 @@ namespace ProfileMaker
                     if (dicKey.Equals("versionKey") && File.Exists(exePath))
                     {
                         FileVersionInfo verInfo = FileVersionInfo.GetVersionInfo(exePath);
-                        getValue = verInfo.FileVersion;
+                        // A file with no version resource has no FileVersion and gives "".
+                        getValue = verInfo.FileVersion ?? "";
                     }
                 }
                 else
@@ -206,14 +209,21 @@ namespace ProfileMaker
                                 // s1.CompareTo(s2) < 0 : s1이 s2보다 앞에 온다. s1이 버전이 낮다. 
                                 // s1.CompareTo(s2) > 0 : s1이 s2보다 뒤에 온다. s1이 버전이 높다.
                                 // s1.CompareTo(s2) == 0 : s1이 s2보다 순서가 같다. 
-                                if (sub_version_value.CompareTo(findLastVersion) > 0)
+                                // Two values that parse as versions (e.g. "9.5" and "10.0") are
+                                // compared number by number; otherwise they are compared as strings.
+                                Version subVersion, lastVersion;
+                                if (Version.TryParse(sub_version_value, out subVersion) && Version.TryParse(findLastVersion, out lastVersion)
+                                    ? subVersion.CompareTo(lastVersion) > 0 : sub_version_value.CompareTo(findLastVersion) > 0)
                                 {
+                                    if (lastVersionRegKey != null) { lastVersionRegKey.Close(); }
                                     lastVersionRegKey = foundKey;
                                     findLastVersion = sub_version_value;
                                 }
                             }
+                            if (foundKey != null && foundKey != lastVersionRegKey) { foundKey.Close(); }
                         }
                     }
+                    refKey.Close();
                 }
                 else
                 {
@@ -292,7 +302,9 @@ namespace ProfileMaker
                         // literals.
                         string filepath = f.Replace("\\", "\\\\");
                         string fJSON = CreateFileJSON(filepath, fileSize, "name+size", "    ");
-                        result += (fJSON + ",\n");
+                        // Elements are separated by commas, with none after the last one.
+                        if (!result.EndsWith("[\n")) { result += ",\n"; }
+                        result += fJSON;
                     }
                     result += ("\n]}");
 

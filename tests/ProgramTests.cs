@@ -79,6 +79,7 @@ namespace ProfileMaker.Tests
             string profile = File.ReadAllText(Path.Combine("profiles", "Foo.pf"));
             Assert.Contains("\"filepath\" : \"" + Path.Combine(install, "a.txt") + "\",\n        \"size\" : \"3\"", profile);
             Assert.Contains("\"filepath\" : \"" + Path.Combine(install, "sub", "b.txt") + "\",\n        \"size\" : \"5\"", profile);
+            Assert.EndsWith("    }\n]}", profile);
         }
 
         [Theory]
@@ -102,13 +103,14 @@ namespace ProfileMaker.Tests
         {
             Key(Registry.CurrentUser, @"Apps\foo 1.2", "DisplayName", "Foo", "DisplayVersion", "1.2");
             Key(Registry.CurrentUser, @"Apps\foo 2.0", "DisplayName", "Foo", "DisplayVersion", "2.0");
+            Key(Registry.CurrentUser, @"Apps\foo 10.0", "DisplayName", "Foo", "DisplayVersion", "10.0");
             Key(Registry.CurrentUser, @"Apps\foo 3.0", "DisplayName", "Other", "DisplayVersion", "3.0");
             Key(Registry.CurrentUser, @"Apps\bar 4.0", "DisplayName", "Foo", "DisplayVersion", "4.0");
 
             string[] values = Run("Foo", "user", TEST_KEY + @"\Apps\foo~", "key:DisplayName", "key:DisplayVersion");
 
             Assert.Equal("Foo", values[0]);
-            Assert.Equal("2.0", values[1]);
+            Assert.Equal("10.0", values[1]);
         }
 
         [Fact]
@@ -122,6 +124,7 @@ namespace ProfileMaker.Tests
             Assert.Equal("Foo", values[0]);
             Assert.Equal(FileVersionInfo.GetVersionInfo(exe).FileVersion.Replace(".0", ""), values[1]);
             Assert.Equal("Foo (x64) ", values[3]);
+            Assert.Equal("", Run("Foo", "none", "", "Foo", "file:prog.env")[1]);
         }
 
         [Theory]
