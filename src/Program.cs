@@ -296,7 +296,6 @@ namespace ProfileMaker
                     string[] files = Directory.GetFiles(dic["installDir"], "*.*", SearchOption.AllDirectories);
                     foreach (string f in files)
                     {
-                        FileAttributes attr = File.GetAttributes(f);
                         long fileSize = new FileInfo(f).Length;
                         // Backslashes are doubled so that paths stay valid inside JSON string
                         // literals.
