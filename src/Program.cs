@@ -249,21 +249,21 @@ namespace ProfileMaker
             // This is needed because entries cannot be written while the dictionary is being
             // enumerated, and it also means every "ref:" still sees the other entries'
             // configuration strings rather than values already resolved.
-            Dictionary<string, string> equalResult = new Dictionary<string, string>();
+            Dictionary<string, string> resolvedValues = new Dictionary<string, string>();
             foreach (KeyValuePair<string, string> kv in dic)
             {
                 if (kv.Key.Equals("uninstallString"))
                 {
                     // Only the uninstall command is read under the uninstall key; every other
                     // entry is read under the program key.
-                    equalResult[kv.Key] = GetAttrValue(uninstallRegKey, kv.Value, kv.Key, dic, true);
+                    resolvedValues[kv.Key] = GetAttrValue(uninstallRegKey, kv.Value, kv.Key, dic, true);
                 }
                 else
                 {
-                    equalResult[kv.Key] = GetAttrValue(regKey, kv.Value, kv.Key, dic, true);
+                    resolvedValues[kv.Key] = GetAttrValue(regKey, kv.Value, kv.Key, dic, true);
                 }
             }
-            foreach (KeyValuePair<string, string> kv in equalResult)
+            foreach (KeyValuePair<string, string> kv in resolvedValues)
             {
                 dic[kv.Key] = kv.Value;
             }
