@@ -196,16 +196,16 @@ namespace ProfileMaker
                         if (searchKeyword.Length == 0 || subKeyName.StartsWith(searchKeyword))
                         {
                             RegistryKey foundKey = refKey.OpenSubKey(subKeyName);
-                            string sub_name = dic["nameKey"];
+                            string sub_setting = dic["nameKey"];
                             // References are disabled here, so a "ref:" name configuration gives
                             // an empty name while subkeys are being matched.
-                            string sub_name_value = GetAttrValue(foundKey, sub_name, "nameKey", dic, false);
+                            string sub_name_value = GetAttrValue(foundKey, sub_setting, "nameKey", dic, false);
                             // The subkey is considered only if its resolved name contains
                             // progName. An empty progName therefore matches every subkey.
                             if (sub_name_value.Contains(dic["progName"]))
                             {
-                                sub_name = dic["versionKey"];
-                                string sub_version_value = GetAttrValue(foundKey, sub_name, "versionKey", dic, true);
+                                sub_setting = dic["versionKey"];
+                                string sub_version_value = GetAttrValue(foundKey, sub_setting, "versionKey", dic, true);
                                 // s1.CompareTo(s2) < 0 : s1이 s2보다 앞에 온다. s1이 버전이 낮다. 
                                 // s1.CompareTo(s2) > 0 : s1이 s2보다 뒤에 온다. s1이 버전이 높다.
                                 // s1.CompareTo(s2) == 0 : s1이 s2보다 순서가 같다. 
